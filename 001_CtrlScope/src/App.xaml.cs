@@ -65,7 +65,7 @@ public partial class App : Application
 
         switch (trialResult.Status)
         {
-            case TrialStatus.Valid when trialResult.IsValid:
+            case TrialStatus.Active when trialResult.IsValid:
                 TrialRemainingDays = trialResult.RemainingDays;
                 if (trialResult.RemainingDays <= config.TrialDays)
                 {

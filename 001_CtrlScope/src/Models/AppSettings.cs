@@ -25,7 +25,7 @@ public static class TriggerKeyExtensions
     /// Two keys overlap when one press could fire both, for example generic Shift with LeftShift,
     /// or RightControl with EitherControl.
     /// </summary>
-    public static bool Overlaps(TriggerKey first, TriggerKey second)
+    public static bool Overlaps(this TriggerKey first, TriggerKey second)
     {
         bool IsLeftRight(TriggerKey key) => key is TriggerKey.LeftShift or TriggerKey.RightShift;
         var sharesGenericHardwareKey = first is TriggerKey.Shift && IsLeftRight(second)

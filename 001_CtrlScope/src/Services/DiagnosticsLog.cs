@@ -15,4 +15,24 @@ public static class DiagnosticsLog
       Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
       "CtrlScope",
       "diagnostics.log");
+
+  /// <summary>
+  /// Called from the UI, thread-pool and wheel hook threads, hence the lock; a failed write is
+  /// swallowed so logging never stops the program.
+  /// </summary>
+  public static void Write(string message)
+  {
+    lock (Gate)
+    {
+      LastMessage = message;
+      try
+      {
+        Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
+        File.AppendAllText(FilePath, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} {message}{Environment.NewLine}");
+      }
+      catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+      {
+      }
+    }
+  }
 }

@@ -227,7 +227,7 @@ public partial class OverlayWindow : Window
     }
   }
 
-  public MoveTiming MoveTo(int screenX, int screenY, double dpiScale, DesktopCapture? capture)
+  public MoveTiming MoveTo(int screenX, int screenY, double dpiScale, DesktopCapture? capture = null)
   {
     _lastDpiScale = dpiScale;
 
