@@ -167,8 +167,8 @@ public partial class OverlayWindow : Window
     handled = true;
     // The coordinates are signed 16-bit values; the cast keeps negative positions on monitors left
     // of or above the primary one, e.g. 0xFFF6 becomes -10.
-    var screenX = unchecked((short)(lParam.ToInt32() & 0xFFFF));
-    var screenY = unchecked((short)((lParam.ToInt32() >> 16) & 0xFFFF));
+    var screenX = unchecked((short)(lParam.ToInt64() & 0xFFFF));
+    var screenY = unchecked((short)((lParam.ToInt64() >> 16) & 0xFFFF));
 
     return IsInsideCircle(hwnd, screenX, screenY)
         ? new IntPtr(NativeMethods.HTCLIENT)
