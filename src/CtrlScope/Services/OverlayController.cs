@@ -458,11 +458,11 @@ public sealed class OverlayController : IDisposable
         _visibleWatch.Stop();
         System.Windows.Media.CompositionTarget.Rendering -= OnCompositionTargetRendering;
         if (_frameCount == 0) return;
-        // Holds milliseconds despite the name; e.g. 120 frames over 2000 gives 60.0fps.
-        double seconds = _visibleWatch.Elapsed.TotalMilliseconds;
-        double fps = seconds > 0 ? _frameCount * 1000.0 / seconds : 0;
+        // e.g. 120 frames over 2000ms gives 60.0fps.
+        double milliseconds = _visibleWatch.Elapsed.TotalMilliseconds;
+        double fps = milliseconds > 0 ? _frameCount * 1000.0 / milliseconds : 0;
         DiagnosticsLog.Write(
-            $"追従（描画同期）: {_frameCount}フレーム / {seconds:F0}ms = {fps:F1}fps, " +
+            $"追従（描画同期）: {_frameCount}フレーム / {milliseconds:F0}ms = {fps:F1}fps, " +
             $"SetWindowPos平均={TicksToMs(_setWindowPosTicks / _frameCount):F2}ms, " +
             $"ブラシ更新平均={TicksToMs(_brushTicks / _frameCount):F2}ms, " +
             $"最遅フレーム={TicksToMs(_maxFrameTicks):F2}ms, " +

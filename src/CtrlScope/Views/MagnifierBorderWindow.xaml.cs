@@ -47,9 +47,9 @@ public partial class MagnifierBorderWindow : Window
 
     public void ApplyAppearance(OverlayAppearance appearance)
     {
-        var diameter = appearance.Radius + appearance.BorderThickness;
-        Width = diameter * 2;
-        Height = diameter * 2;
+        var outerRadius = appearance.Radius + appearance.BorderThickness;
+        Width = outerRadius * 2;
+        Height = outerRadius * 2;
 
         if (appearance.BorderThickness <= 0 || appearance.BorderOpacity <= 0)
         {
@@ -57,10 +57,10 @@ public partial class MagnifierBorderWindow : Window
             return;
         }
 
-        var center = new Point(diameter, diameter);
+        var center = new Point(outerRadius, outerRadius);
         BorderPath.Data = new CombinedGeometry(
             GeometryCombineMode.Exclude,
-            new EllipseGeometry(center, diameter, diameter),
+            new EllipseGeometry(center, outerRadius, outerRadius),
             new EllipseGeometry(center, appearance.Radius, appearance.Radius));
 
         var borderColor = appearance.BorderColor;
