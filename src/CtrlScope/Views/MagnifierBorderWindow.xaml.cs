@@ -28,7 +28,7 @@ public partial class MagnifierBorderWindow : Window
             {
                 if (message != NativeMethods.WM_NCHITTEST) return nint.Zero;
                 handled = true;
-                return new nint(-1);
+                return new nint(NativeMethods.HTTRANSPARENT);
             });
         };
     }

@@ -195,7 +195,7 @@ public sealed class MagnifierWindow : IDisposable
     {
         if (!IsAvailable) return false;
 
-        var monitor = MonitorFromPoint(point, 2);
+        var monitor = MonitorFromPoint(point, MONITOR_DEFAULTTONEAREST);
         if (monitor == nint.Zero) return false;
 
         var dpiScale = GetDpiForMonitor(monitor, 0, out var dpiX, out _) == 0 ? dpiX / 96d : 1;
