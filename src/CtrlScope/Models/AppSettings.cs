@@ -99,10 +99,10 @@ public sealed class AppSettings
 
 internal static class ColorHex
 {
-    public static string ToHex(System.Windows.Media.Color color) =>
+    public static string ToHex(Color color) =>
         $"#{color.A:X2}{color.R:X2}{color.G:X2}{color.B:X2}";
 
-    public static System.Windows.Media.Color Parse(string? hex, System.Windows.Media.Color fallback)
+    public static Color Parse(string? hex, Color fallback)
     {
         if (string.IsNullOrWhiteSpace(hex))
             return fallback;
@@ -113,16 +113,16 @@ internal static class ColorHex
         {
             return value.Length switch
             {
-                6 => System.Windows.Media.Color.FromArgb(
+                6 => Color.FromArgb(
                     0xff,
-                    System.Convert.ToByte(value[0..2], 16),
-                    System.Convert.ToByte(value[2..4], 16),
-                    System.Convert.ToByte(value[4..6], 16)),
-                8 => System.Windows.Media.Color.FromArgb(
-                    System.Convert.ToByte(value[0..2], 16),
-                    System.Convert.ToByte(value[2..4], 16),
-                    System.Convert.ToByte(value[4..6], 16),
-                    System.Convert.ToByte(value[6..8], 16)),
+                    Convert.ToByte(value[0..2], 16),
+                    Convert.ToByte(value[2..4], 16),
+                    Convert.ToByte(value[4..6], 16)),
+                8 => Color.FromArgb(
+                    Convert.ToByte(value[0..2], 16),
+                    Convert.ToByte(value[2..4], 16),
+                    Convert.ToByte(value[4..6], 16),
+                    Convert.ToByte(value[6..8], 16)),
                 _ => fallback
             };
         }

@@ -1,5 +1,4 @@
 using System;
-using CtrlScope.Models;
 
 namespace CtrlScope.Services;
 

@@ -86,7 +86,7 @@ public sealed class OverlayController : IDisposable
             _captureCache = new DesktopCaptureCache(_desktopTarget);
             _inputForwarder = new DesktopInputForwarder(_desktopTarget);
         }
-        var sw = System.Diagnostics.Stopwatch.StartNew();
+        var sw = Stopwatch.StartNew();
         _overlay.EnsureShown();
         sw.Stop();
         DiagnosticsLog.Write($"オーバーレイ初期化: {sw.ElapsedMilliseconds}ms");
@@ -390,7 +390,7 @@ public sealed class OverlayController : IDisposable
 
         _isVisible = true;
         _overlay.EnsureTopmost();
-        var sw = System.Diagnostics.Stopwatch.StartNew();
+        var sw = Stopwatch.StartNew();
         UpdateDpiScale(pt);
         _overlay.MoveTo(pt.X, pt.Y, _dpiScale, capture);
         sw.Stop();

@@ -65,7 +65,7 @@ public partial class MagnifierBorderWindow : Window
 
         var borderColor = appearance.BorderColor;
         borderColor.A = (byte)Math.Clamp(appearance.BorderOpacity * 255, 0, 255);
-        BorderPath.Fill = new System.Windows.Media.SolidColorBrush(borderColor);
+        BorderPath.Fill = new SolidColorBrush(borderColor);
     }
 
     public void MoveTo(int x, int y, double dpiScale, OverlayAppearance appearance)
