@@ -379,7 +379,7 @@ public sealed class OverlayController : IDisposable
         }
         // Once the desktop display is visible, following is done per frame in
         // OnCompositionTargetRendering, not on this timer.
-        if (_isVisible) return;   // While visible, the composition render does the following.
+        if (_isVisible) return;
 
         if (_desktopTarget == null || _captureCache?.Current is not { } capture) return;
         if (!_isKeyDown(TriggerKey)) return;
